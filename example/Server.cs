@@ -1,5 +1,5 @@
-#:project ../001_WebServ/WebServ.csproj
-#:project ../002_DatAutoUpdate/DatAutoUpdate.csproj
+#:project ../WebServ/WebServ.csproj
+#:project ../DatAutoUpdate/DatAutoUpdate.csproj
 using System.Net;
 using System.Net.Sockets;
 using WebServ;
