@@ -128,8 +128,8 @@ namespace WebServ {
         public static void SendToBrowser(Byte[] bSendData, ref Socket mySocket, int bufferSend = 0) {
             try {
                 if (mySocket.Connected) {
-                    int num = bufferSend == 0 ? bSendData.Length : bufferSend;
-                    int iSentBytes = mySocket.Send(bSendData, num, SocketFlags.None);
+                    int iSendLen = bufferSend == 0 ? bSendData.Length : bufferSend;
+                    mySocket.Send(bSendData, iSendLen, SocketFlags.None);
 
                 }
             } catch (Exception) {
