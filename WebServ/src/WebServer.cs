@@ -28,27 +28,27 @@ namespace WebServ {
             // ReadHeader
             byte[] bReceiveData = new byte[1024 * 100];
 
-            int bTotBytes = 0;
+            int iTotBytes = 0;
 
             do {
-                if (bTotBytes >= bReceiveData.Length) {
+                if (iTotBytes >= bReceiveData.Length) {
                     Console.WriteLine("Header too large..");
                     return ResultCode.HeaderError;
                 }
-                iRecv = mySocket.Receive(bReceiveData, bTotBytes, 1, SocketFlags.None);
-                bTotBytes += iRecv;
+                iRecv = mySocket.Receive(bReceiveData, iTotBytes, 1, SocketFlags.None);
+                iTotBytes += iRecv;
             } while ((iRecv != 0) 
-                && ((bTotBytes <= 3)|| (bReceiveData[bTotBytes - 4] != 13)
-                || (bReceiveData[bTotBytes - 3] != 10)
-                || (bReceiveData[bTotBytes - 2] != 13)
-                || (bReceiveData[bTotBytes - 1] != 10)));
+                && ((iTotBytes <= 3)|| (bReceiveData[iTotBytes - 4] != 13)
+                || (bReceiveData[iTotBytes - 3] != 10)
+                || (bReceiveData[iTotBytes - 2] != 13)
+                || (bReceiveData[iTotBytes - 1] != 10)));
 
-            if (bTotBytes == 0) {
+            if (iTotBytes == 0) {
                 Console.WriteLine("Got Empty header..");
                 return ResultCode.EmptyHeader;
             }
 
-            string sReceivedHeader = System.Text.Encoding.ASCII.GetString(bReceiveData, 0, bTotBytes);
+            string sReceivedHeader = System.Text.Encoding.ASCII.GetString(bReceiveData, 0, iTotBytes);
 
             Console.WriteLine(sReceivedHeader);
 
